@@ -21,10 +21,10 @@ public class InstallerForm : Form
     private const string APP_ID = "com.alsato.timelauncher";
     private const string PUBLISHER = "MELTALIO Realms LLC";
     private static readonly string BUILD_DATE =
-        FileVersionInfo.GetVersionInfo(Environment.ProcessPath ?? "").ProductVersion
+        FileVersionInfo.GetVersionInfo(Application.ExecutablePath ?? "").ProductVersion
         ?? DateTime.Now.ToString("yyyy-MM-dd HH:mm");
     private static readonly string VERSION =
-        FileVersionInfo.GetVersionInfo(Environment.ProcessPath ?? "").FileVersion ?? "1.0.0";
+        FileVersionInfo.GetVersionInfo(Application.ExecutablePath ?? "").FileVersion ?? "1.0.0";
     private const string PAYLOAD_PREFIX = "payload.zip";
 
     // Dark theme colors matching the launcher
@@ -467,7 +467,7 @@ public class InstallerForm : Form
             // Step 2: Extract with tar
             var extractProc = Process.Start(new ProcessStartInfo("tar")
             {
-                ArgumentList = { "-xzf", downloadPath, "-C", extractDir },
+                Arguments = $"-xzf \"{downloadPath}\" -C \"{extractDir}\"",
                 UseShellExecute = false,
                 CreateNoWindow = true
             });
@@ -714,7 +714,7 @@ public class InstallerForm : Form
 
         // Create additional shortcuts and assets
         var exePath = Path.Combine(installPath, APP_EXE);
-        var selfPath = Environment.ProcessPath!;
+        var selfPath = Application.ExecutablePath!;
         var uninstallerDest = Path.Combine(installPath, "Uninstall TIME Launcher.exe");
         File.Copy(selfPath, uninstallerDest, true);
 
@@ -724,7 +724,7 @@ public class InstallerForm : Form
         if (File.Exists(sourceIcon)) File.Copy(sourceIcon, iconDest, true);
 
         // Copy logo.png to install root so the launcher widget can find it
-        var sourceLogo = Path.Combine(Path.GetDirectoryName(Environment.ProcessPath) ?? AppDomain.CurrentDomain.BaseDirectory, "logo.png");
+        var sourceLogo = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath) ?? AppDomain.CurrentDomain.BaseDirectory, "logo.png");
         var logoDest = Path.Combine(installPath, "logo.png");
         if (File.Exists(sourceLogo)) File.Copy(sourceLogo, logoDest, true);
 
