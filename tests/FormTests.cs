@@ -1,5 +1,6 @@
 using System;
 using System.CodeDom.Compiler;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.IO.Compression;
@@ -14,7 +15,7 @@ using static TimeInstaller.Tests.Ui;
 
 namespace TimeInstaller.Tests;
 
-public class FormTests : IDisposable
+public class FormTests : IDisposable, IClassFixture<DownloadHost>
 {
     const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\TIME";
     static readonly string Beside = AppDomain.CurrentDomain.BaseDirectory;
@@ -22,33 +23,51 @@ public class FormTests : IDisposable
     static readonly string StartMenuShortcut = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "TIME Launcher.lnk");
     readonly string temp = Path.Combine(Path.GetTempPath(), "time_test_" + Guid.NewGuid().ToString("N"));
     readonly string installPath;
+    readonly string served;
 
-    public FormTests()
+    // Each test has a folder of its own on the download host, empty until the test puts files there.
+    public FormTests(DownloadHost host)
     {
         installPath = Path.Combine(temp, "Install");
         Directory.CreateDirectory(temp);
+        var id = Guid.NewGuid().ToString("N");
+        served = Path.Combine(host.Root, id);
+        Directory.CreateDirectory(served);
+        Environment.SetEnvironmentVariable("TIME_DOWNLOADS_URL", $"{host.Url}/{id}");
     }
 
     public void Dispose()
     {
+        foreach (var form in Application.OpenForms.Cast<Form>().ToList()) form.Close();
         foreach (var f in Directory.GetFiles(Beside, "payload.zip*").Append(Path.Combine(Beside, "icon.ico"))) File.Delete(f);
         File.Delete(DesktopShortcut);
         File.Delete(StartMenuShortcut);
         Registry.LocalMachine.DeleteSubKeyTree(UninstallKey, false);
         Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, false);
         Directory.Delete(temp, true);
+        Environment.SetEnvironmentVariable("TIME_DOWNLOADS_URL", null);
     }
 
-    // A launcher build: TIME Launcher.exe, a tiny program that leaves "launched" in its working folder.
+    // A tiny program that, when started, leaves "<its path>.started" beside itself.
+    static string Program(string path)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        var result = new CSharpCodeProvider().CompileAssemblyFromSource(
+            new CompilerParameters { OutputAssembly = path, GenerateExecutable = true },
+            "class P { static void Main() { System.IO.File.WriteAllText(typeof(P).Assembly.Location + \".started\", \"\"); } }");
+        Assert.Empty(result.Errors);
+        return path;
+    }
+
+    static void Started(string program) => Until(() => File.Exists(program + ".started"));
+
+    // A launcher build: TIME Launcher.exe and resources/app/main.js, zipped.
     string Payload()
     {
         var dir = Path.Combine(temp, "payload");
+        Program(Path.Combine(dir, "TIME Launcher.exe"));
         Directory.CreateDirectory(Path.Combine(dir, "resources", "app"));
         File.WriteAllText(Path.Combine(dir, "resources", "app", "main.js"), "// launcher");
-        var result = new CSharpCodeProvider().CompileAssemblyFromSource(
-            new CompilerParameters { OutputAssembly = Path.Combine(dir, "TIME Launcher.exe"), GenerateExecutable = true },
-            "class Launcher { static void Main() { System.IO.File.WriteAllText(\"launched\", \"\"); } }");
-        Assert.Empty(result.Errors);
         var zip = Path.Combine(temp, "payload.zip");
         ZipFile.CreateFromDirectory(dir, zip);
         return zip;
@@ -65,6 +84,7 @@ public class FormTests : IDisposable
     {
         var form = Installer();
         ((CheckBox)Find(form, "Create Start Menu Shortcut")).Checked = startMenu;
+        using var user = new User("Download Required", "OK");
         Click(form, "Install");
         WaitFor(form, "Installation Complete!", "Installation Failed");
         Find(form, "Installation Complete!");
@@ -106,13 +126,19 @@ public class FormTests : IDisposable
         Find(form, "Finish");
     }
 
+    static void Split(string zip, string folder, int parts)
+    {
+        var bytes = File.ReadAllBytes(zip);
+        var size = bytes.Length / parts + 1;
+        Directory.CreateDirectory(folder);
+        for (int i = 0; i < parts; i++)
+            File.WriteAllBytes(Path.Combine(folder, $"payload.zip.{i + 1:D3}"), bytes.Skip(i * size).Take(size).ToArray());
+    }
+
     [Fact]
     public void InstallsFromSplitPayloadWithoutStartMenuShortcut()
     {
-        var zip = File.ReadAllBytes(Payload());
-        var size = zip.Length / 3 + 1;
-        for (int i = 0; i < 3; i++)
-            File.WriteAllBytes(Path.Combine(Beside, $"payload.zip.{i + 1:D3}"), zip.Skip(i * size).Take(size).ToArray());
+        Split(Payload(), Beside, 3);
 
         Install(startMenu: false);
 
@@ -145,7 +171,7 @@ public class FormTests : IDisposable
         Assert.True(((CheckBox)Find(form, "Launch TIME Launcher after install")).Checked);
         Click(form, "Finish");
 
-        Until(() => File.Exists(Path.Combine(installPath, "launched")));
+        Started(Path.Combine(installPath, "TIME Launcher.exe"));
         Assert.True(form.IsDisposed);
     }
 
@@ -155,14 +181,115 @@ public class FormTests : IDisposable
         File.Copy(Payload(), Path.Combine(Beside, "payload.zip"));
         Install().Close();
 
-        var shown = ProgramRun.Run(installPath, new[] { "--uninstall" },
-            "Uninstall TIME Launcher?", "Uninstall", "Uninstall Complete", "Close");
+        Assert.True(ProgramRun.Run(installPath, new[] { "--uninstall" },
+            "Uninstall TIME Launcher?", "Uninstall", "Uninstall Complete", "Close"));
 
-        Assert.Contains("Uninstall Complete", shown);
         Assert.False(File.Exists(DesktopShortcut));
         Assert.False(File.Exists(StartMenuShortcut));
         Assert.Null(UninstallEntry());
         Until(() => !Directory.Exists(installPath), 10);
+    }
+
+    [Fact]
+    public void DownloadsThePayloadWhenNoneIsBeside()
+    {
+        Split(Payload(), Path.Combine(served, "launcher-setup"), 6);
+
+        Install();
+
+        Assert.True(File.Exists(Path.Combine(installPath, "resources", "app", "main.js")));
+    }
+
+    [Fact]
+    public void CancelOnDownloadRequiredLeavesTheFormAsItWas()
+    {
+        var form = Installer();
+        using var user = new User("Download Required", "Cancel");
+        Click(form, "Install");
+
+        Assert.True(user.Done);
+        Assert.True(Find(form, "Install").Enabled);
+        Find(form, "Welcome to TIME Launcher Setup");
+    }
+
+    static void BackAtInstall(Form form, User user) =>
+        Until(() => user.Done && All(form).OfType<Button>().Any(b => b.Text == "Install" && b.Enabled));
+
+    [Fact]
+    public void MissingPartFailsTheDownloadAndReturnsToInstall()
+    {
+        Split(Payload(), Path.Combine(served, "launcher-setup"), 6);
+        File.Delete(Path.Combine(served, "launcher-setup", "payload.zip.004"));
+
+        var form = Installer();
+        using var user = new User("Download Required", "OK", "Download Error", "OK");
+        Click(form, "Install");
+        BackAtInstall(form, user);
+
+        Assert.False(File.Exists(Path.Combine(installPath, "TIME Launcher.exe")));
+    }
+
+    [Fact]
+    public void InstallFetchesTheTrayAppAndFinishStartsIt()
+    {
+        File.Copy(Payload(), Path.Combine(Beside, "payload.zip"));
+        Program(Path.Combine(served, "TIME-Tray.exe"));
+
+        var form = Install();
+
+        var tray = Path.Combine(installPath, "TIME Tray.exe");
+        using (var run = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run")!)
+            Assert.Equal($"\"{tray}\"", run.GetValue("TIME Tray"));
+        ((CheckBox)Find(form, "Launch TIME Launcher after install")).Checked = false;
+        Click(form, "Finish");
+        Started(tray);
+    }
+
+    static readonly string[] UpdatedFiles = { "main.js", "preload.js", "package.json", "rescue.js", "build/index.html" };
+
+    // An installed launcher with its own data, and an update archive on the host that holds the files in folder.
+    void Update(string folder, params string[] files)
+    {
+        Program(Path.Combine(installPath, "TIME Launcher.exe"));
+        Directory.CreateDirectory(Path.Combine(installPath, "resources", "app", "localStorage"));
+        File.WriteAllText(Path.Combine(installPath, "resources", "app", "localStorage", "data"), "kept");
+        File.WriteAllText(Path.Combine(installPath, "resources", "app", "main.js"), "old");
+        var dist = Path.Combine(temp, "dist");
+        foreach (var f in files.Select(f => Path.Combine(dist, folder, f)))
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(f));
+            File.WriteAllText(f, "new");
+        }
+        Process.Start("tar", $"-czf \"{served}/dist-1.0.345.tar.gz\" -C \"{dist}\" .").WaitForExit();
+    }
+
+    [Fact]
+    public void UpdatesAnExistingInstallAndLaunchesIt()
+    {
+        Update("dist/resources/app", UpdatedFiles);
+
+        var form = Installer();
+        Click(form, "Install");
+        WaitFor(form, "Update Complete!");
+
+        foreach (var f in UpdatedFiles)
+            Assert.Equal("new", File.ReadAllText(Path.Combine(installPath, "resources", "app", f)));
+        Assert.Equal("kept", File.ReadAllText(Path.Combine(installPath, "resources", "app", "localStorage", "data")));
+        Click(form, "Launch");
+        Started(Path.Combine(installPath, "TIME Launcher.exe"));
+    }
+
+    [Fact]
+    public void UpdateArchiveWithoutResourcesAppFailsAndReturnsToInstall()
+    {
+        Update("dist", "main.js");
+
+        var form = Installer();
+        using var user = new User("Error", "OK");
+        Click(form, "Install");
+        BackAtInstall(form, user);
+
+        Assert.Equal("old", File.ReadAllText(Path.Combine(installPath, "resources", "app", "main.js")));
     }
 
     [Fact]

@@ -12,6 +12,8 @@ static class Ui
     public static T Show<T>(T form) where T : Form
     {
         SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        var guard = new User(); // after a minute, closes a dialog that no step expects, so the test fails, not hangs
+        form.Disposed += (s, e) => guard.Dispose();
         form.Show();
         return form;
     }
@@ -46,38 +48,51 @@ static class Ui
     }
 }
 
+// Answers the open windows as a user would: for each step, once a window shows the first text (as its title
+// or in it), presses its button that reads the second. After a minute it closes what is still open.
+public sealed class User : IDisposable
+{
+    readonly string[] steps;
+    readonly System.Windows.Forms.Timer timer = new() { Interval = 50 };
+    readonly DateTime end = DateTime.Now.AddSeconds(60);
+    int step;
+
+    public User(params string[] steps)
+    {
+        this.steps = steps;
+        timer.Tick += (s, e) =>
+        {
+            foreach (var form in Application.OpenForms.Cast<Form>().ToList())
+                if (DateTime.Now > end) form.Close();
+                else if (!Done && (form.Text == steps[step] || Ui.Shows(form, steps[step])))
+                {
+                    step += 2;
+                    Ui.Click(form, steps[step - 1]);
+                }
+        };
+        timer.Start();
+    }
+
+    public bool Done => step == steps.Length;
+
+    public void Dispose() => timer.Dispose();
+}
+
 // Runs the program's Main in an application domain based in the given folder, as `mono exe args` run from
-// there would, and answers the form it opens: for each step, once the first text shows, clicks the second.
+// there would, with a user answering it; tells whether the user took all the steps.
 public class ProgramRun : MarshalByRefObject
 {
-    public static string Run(string folder, string[] args, params string[] steps)
+    public static bool Run(string folder, string[] args, params string[] steps)
     {
         var domain = AppDomain.CreateDomain("program", null, new AppDomainSetup { ApplicationBase = folder });
         var run = (ProgramRun)domain.CreateInstanceFromAndUnwrap(typeof(ProgramRun).Assembly.Location, typeof(ProgramRun).FullName);
         return run.Answer(typeof(InstallerForm).Assembly.Location, args, steps);
     }
 
-    public string Answer(string exe, string[] args, string[] steps)
+    public bool Answer(string exe, string[] args, string[] steps)
     {
-        int step = 0;
-        var shown = "";
-        var end = DateTime.Now.AddSeconds(60);
-        var timer = new System.Windows.Forms.Timer { Interval = 50 };
-        timer.Tick += (s, e) =>
-        {
-            var form = Application.OpenForms.Cast<Form>().FirstOrDefault();
-            if (form == null) return;
-            shown = string.Join(" | ", Ui.All(form).Select(c => c.Text));
-            if (DateTime.Now > end) form.Close();
-            else if (step < steps.Length && Ui.Shows(form, steps[step]))
-            {
-                Ui.Click(form, steps[step + 1]);
-                step += 2;
-            }
-        };
-        timer.Start();
+        using var user = new User(steps);
         AppDomain.CurrentDomain.ExecuteAssembly(exe, args);
-        timer.Dispose();
-        return shown;
+        return user.Done;
     }
 }

@@ -54,6 +54,7 @@ public class InstallerForm : Form
 
     private readonly string defaultPath;
     private string payloadZip;
+    private readonly string downloadsUrl = Environment.GetEnvironmentVariable("TIME_DOWNLOADS_URL") ?? "https://downloads.example/time";
 
     public InstallerForm()
     {
@@ -442,7 +443,7 @@ public class InstallerForm : Form
 
     private bool ApplyLauncherUpdate(string appResourcesDir)
     {
-        const string UPDATE_URL = "https://downloads.example/time/dist-1.0.345.tar.gz";
+        var UPDATE_URL = $"{downloadsUrl}/dist-1.0.345.tar.gz";
 
         var tempDir = Path.Combine(Path.GetTempPath(), "time_launcher_update_" + Guid.NewGuid().ToString("N"));
         var downloadPath = Path.Combine(tempDir, "update.tar.gz");
@@ -539,7 +540,7 @@ public class InstallerForm : Form
 
         try
         {
-            const string BASE = "https://downloads.example/time/launcher-setup";
+            var BASE = $"{downloadsUrl}/launcher-setup";
             const int NUM_PARTS = 6;
 
             using var http = new HttpClient();
@@ -748,7 +749,7 @@ public class InstallerForm : Form
         UpdateStatus("Downloading tray application...", 85);
         try
         {
-            var trayUrl = "https://downloads.example/time/TIME-Tray.exe";
+            var trayUrl = $"{downloadsUrl}/TIME-Tray.exe";
             var trayPath = Path.Combine(installPath, "TIME Tray.exe");
             using (var http = new HttpClient())
             {
