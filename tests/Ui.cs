@@ -40,12 +40,8 @@ static class Ui
         }
     }
 
-    // Pumps events until one of the titles shows, and returns it.
-    public static string WaitFor(Form form, params string[] titles)
-    {
-        Until(() => titles.Any(t => Shows(form, t)));
-        return titles.First(t => Shows(form, t));
-    }
+    // Pumps events until one of the titles shows.
+    public static void WaitFor(Form form, params string[] titles) => Until(() => titles.Any(t => Shows(form, t)));
 }
 
 // Answers the open windows as a user would: for each step, once a window shows the first text (as its title
