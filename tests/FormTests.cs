@@ -73,6 +73,8 @@ public class FormTests : IDisposable, IClassFixture<DownloadHost>
         return zip;
     }
 
+    void PayloadBeside() => File.Copy(Payload(), Path.Combine(Beside, "payload.zip"));
+
     InstallerForm Installer()
     {
         var form = Show(new InstallerForm());
@@ -100,7 +102,7 @@ public class FormTests : IDisposable, IClassFixture<DownloadHost>
     [Fact]
     public void InstallsFromPayloadZip()
     {
-        File.Copy(Payload(), Path.Combine(Beside, "payload.zip"));
+        PayloadBeside();
         using (var icon = Icon.FromHandle(new Bitmap(16, 16).GetHicon()))
         using (var file = File.Create(Path.Combine(Beside, "icon.ico"))) icon.Save(file);
 
@@ -150,7 +152,7 @@ public class FormTests : IDisposable, IClassFixture<DownloadHost>
     [Fact]
     public void InstallOverEarlierFolderKeepsSaves()
     {
-        File.Copy(Payload(), Path.Combine(Beside, "payload.zip"));
+        PayloadBeside();
         Directory.CreateDirectory(Path.Combine(installPath, "Time", "Saved"));
         File.WriteAllText(Path.Combine(installPath, "Time", "Saved", "slot1.sav"), "progress");
         File.WriteAllText(Path.Combine(installPath, "stale.txt"), "");
@@ -165,7 +167,7 @@ public class FormTests : IDisposable, IClassFixture<DownloadHost>
     [Fact]
     public void FinishStartsTheLauncher()
     {
-        File.Copy(Payload(), Path.Combine(Beside, "payload.zip"));
+        PayloadBeside();
         var form = Install();
 
         Assert.True(((CheckBox)Find(form, "Launch TIME Launcher after install")).Checked);
@@ -178,7 +180,7 @@ public class FormTests : IDisposable, IClassFixture<DownloadHost>
     [Fact]
     public void UninstallRemovesShortcutsEntryAndFolder()
     {
-        File.Copy(Payload(), Path.Combine(Beside, "payload.zip"));
+        PayloadBeside();
         Install().Close();
 
         Assert.True(ProgramRun.Run(installPath, new[] { "--uninstall" },
@@ -232,7 +234,7 @@ public class FormTests : IDisposable, IClassFixture<DownloadHost>
     [Fact]
     public void InstallFetchesTheTrayAppAndFinishStartsIt()
     {
-        File.Copy(Payload(), Path.Combine(Beside, "payload.zip"));
+        PayloadBeside();
         Program(Path.Combine(served, "TIME-Tray.exe"));
 
         var form = Install();
