@@ -156,11 +156,17 @@ public class FormTests : IDisposable, IClassFixture<DownloadHost>
         Directory.CreateDirectory(Path.Combine(installPath, "Time", "Saved"));
         File.WriteAllText(Path.Combine(installPath, "Time", "Saved", "slot1.sav"), "progress");
         File.WriteAllText(Path.Combine(installPath, "stale.txt"), "");
-
-        Install();
+        // A folder whose files can't be deleted, as if locked, keeps an old main.js: it is overwritten.
+        var app = Path.Combine(installPath, "resources", "app");
+        Directory.CreateDirectory(app);
+        File.WriteAllText(Path.Combine(app, "main.js"), "old");
+        Process.Start("chattr", $"+a \"{app}\"").WaitForExit();
+        try { Install(); }
+        finally { Process.Start("chattr", $"-a \"{app}\"").WaitForExit(); }
 
         Assert.Equal("progress", File.ReadAllText(Path.Combine(installPath, "Time", "Saved", "slot1.sav")));
         Assert.False(File.Exists(Path.Combine(installPath, "stale.txt")));
+        Assert.Equal("// launcher", File.ReadAllText(Path.Combine(app, "main.js")));
         Assert.True(File.Exists(Path.Combine(installPath, "TIME Launcher.exe")));
     }
 

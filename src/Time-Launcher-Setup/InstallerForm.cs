@@ -685,13 +685,13 @@ public class InstallerForm : Form
             }
 
             UpdateStatus("Extracting game files...", 50);
-            System.IO.Compression.ZipFile.ExtractToDirectory(combined, installPath);
+            ExtractOverwriting(combined, installPath);
             try { File.Delete(combined); } catch { }
         }
         else if (File.Exists(single))
         {
             UpdateStatus("Extracting game files...", 5);
-            System.IO.Compression.ZipFile.ExtractToDirectory(single, installPath);
+            ExtractOverwriting(single, installPath);
         }
         else
         {
@@ -822,6 +822,21 @@ public class InstallerForm : Form
         if (InvokeRequired) { Invoke(() => UpdateStatus(text, value)); return; }
         statusLabel.Text = text;
         progressBar.Value = Math.Min(value, 100);
+    }
+
+    // Like ZipFile.ExtractToDirectory, but overwrites the files that the old install left behind
+    private static void ExtractOverwriting(string zipPath, string destDir)
+    {
+        var root = Path.GetFullPath(destDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        using var zip = ZipFile.OpenRead(zipPath);
+        foreach (var entry in zip.Entries)
+        {
+            var dest = Path.GetFullPath(Path.Combine(root, entry.FullName));
+            if (!dest.StartsWith(root, StringComparison.OrdinalIgnoreCase))
+                throw new IOException($"Extracting {entry.FullName} would leave the install folder.");
+            Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
+            if (entry.Name != "") entry.ExtractToFile(dest, overwrite: true);
+        }
     }
 
     private static void CopyDirectory(string sourceDir, string destDir)
