@@ -5,6 +5,7 @@ using System.Drawing;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using Microsoft.CSharp;
 using Microsoft.Win32;
@@ -189,8 +190,15 @@ public class FormTests : IDisposable, IClassFixture<DownloadHost>
         PayloadBeside();
         Install().Close();
 
-        Assert.True(ProgramRun.Run(installPath, new[] { "--uninstall" },
-            "Uninstall TIME Launcher?", "Uninstall", "Uninstall Complete", "Close"));
+        // As on Windows, the uninstaller's folder can't be removed while it runs: here for 3 seconds after Close.
+        Process.Start("chattr", $"+a \"{installPath}\"").WaitForExit();
+        try
+        {
+            Assert.True(ProgramRun.Run(installPath, new[] { "--uninstall" },
+                "Uninstall TIME Launcher?", "Uninstall", "Uninstall Complete", "Close"));
+            Thread.Sleep(3000);
+        }
+        finally { Process.Start("chattr", $"-a \"{installPath}\"").WaitForExit(); }
 
         Assert.False(File.Exists(DesktopShortcut));
         Assert.False(File.Exists(StartMenuShortcut));

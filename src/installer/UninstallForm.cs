@@ -179,8 +179,10 @@ public class UninstallForm : Form
         string cleanupPath = Path.Combine(Path.GetTempPath(), "time_game_cleanup.bat");
         File.WriteAllText(cleanupPath,
             "@echo off\r\n" +
+            ":wait\r\n" +
             "timeout /t 2 /nobreak >nul\r\n" +
             "rd /s /q \"" + EscapeBatch(installPath) + "\"\r\n" +
+            "if exist \"" + EscapeBatch(installPath) + "\" goto wait\r\n" +
             "del /f /q \"" + EscapeBatch(cleanupPath) + "\"\r\n");
 
         Process.Start(new ProcessStartInfo("cmd.exe", "/c \"" + cleanupPath + "\"")
