@@ -554,8 +554,9 @@ public class InstallerForm : Form
                 var idx = i; // capture for lambda
                 BeginInvoke(new Action(() => UpdateStatus($"Downloading part {idx} of {NUM_PARTS}...", (int)((idx - 1) / (float)NUM_PARTS * 40))));
 
-                var bytes = http.GetByteArrayAsync(partUrl).GetAwaiter().GetResult();
-                File.WriteAllBytes(partPath, bytes);
+                using (var part = http.GetStreamAsync(partUrl).GetAwaiter().GetResult())
+                using (var file = File.Create(partPath))
+                    part.CopyTo(file);
                 totalDownloaded += new FileInfo(partPath).Length;
                 var totalMb = totalDownloaded / (1024 * 1024);
 
