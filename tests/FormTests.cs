@@ -94,6 +94,20 @@ public class FormTests : IDisposable, IClassFixture<DownloadHost>
         return form;
     }
 
+    // Runs action while nothing in folder can be removed (chattr +a), as while Windows holds a file in it.
+    static void Locked(string folder, Action action)
+    {
+        static void Chattr(string mode, string folder)
+        {
+            using var chattr = Process.Start("chattr", $"{mode} \"{folder}\"");
+            chattr.WaitForExit();
+            Assert.Equal(0, chattr.ExitCode);
+        }
+        Chattr("+a", folder);
+        try { action(); }
+        finally { Chattr("-a", folder); }
+    }
+
     static string Shortcut(string lnk, string name) =>
         File.ReadAllLines(lnk).Single(l => l.StartsWith(name + "=")).Substring(name.Length + 1);
 
@@ -161,9 +175,7 @@ public class FormTests : IDisposable, IClassFixture<DownloadHost>
         var app = Path.Combine(installPath, "resources", "app");
         Directory.CreateDirectory(app);
         File.WriteAllText(Path.Combine(app, "main.js"), "old");
-        Process.Start("chattr", $"+a \"{app}\"").WaitForExit();
-        try { Install(); }
-        finally { Process.Start("chattr", $"-a \"{app}\"").WaitForExit(); }
+        Locked(app, () => Install());
 
         Assert.Equal("progress", File.ReadAllText(Path.Combine(installPath, "Time", "Saved", "slot1.sav")));
         Assert.False(File.Exists(Path.Combine(installPath, "stale.txt")));
@@ -191,14 +203,12 @@ public class FormTests : IDisposable, IClassFixture<DownloadHost>
         Install().Close();
 
         // As on Windows, the uninstaller's folder can't be removed while it runs: here for 3 seconds after Close.
-        Process.Start("chattr", $"+a \"{installPath}\"").WaitForExit();
-        try
+        Locked(installPath, () =>
         {
             Assert.True(ProgramRun.Run(installPath, new[] { "--uninstall" },
                 "Uninstall TIME Launcher?", "Uninstall", "Uninstall Complete", "Close"));
             Thread.Sleep(3000);
-        }
-        finally { Process.Start("chattr", $"-a \"{installPath}\"").WaitForExit(); }
+        });
 
         Assert.False(File.Exists(DesktopShortcut));
         Assert.False(File.Exists(StartMenuShortcut));
