@@ -105,7 +105,7 @@ public class InstallerForm : Form
         sidePanel.Paint += (s, e) =>
         {
             // Draw right border
-            using var pen = new Pen(Color.FromArgb(60, 200, 148, 62), 2);
+            using var pen = new Pen(Color.FromArgb(60, BRAND_ACCENT), 2);
             e.Graphics.DrawLine(pen, sidePanel.Width - 1, 0, sidePanel.Width - 1, sidePanel.Height);
 
             // Draw rivets matching launcher style
@@ -225,7 +225,7 @@ public class InstallerForm : Form
             BackColor = Color.FromArgb(50, 40, 20),
             ForeColor = BRAND_ACCENT
         };
-        browseButton.FlatAppearance.BorderColor = Color.FromArgb(100, 200, 148, 62);
+        browseButton.FlatAppearance.BorderColor = Color.FromArgb(100, BRAND_ACCENT);
         browseButton.Click += (s, e) =>
         {
             using var fd = new FolderBrowserDialog();
@@ -318,7 +318,7 @@ public class InstallerForm : Form
             BackColor = Color.FromArgb(50, 40, 20),
             ForeColor = BRAND_TEXT
         };
-        cancelButton.FlatAppearance.BorderColor = Color.FromArgb(80, 200, 148, 62);
+        cancelButton.FlatAppearance.BorderColor = Color.FromArgb(80, BRAND_ACCENT);
         cancelButton.Click += (s, e) => this.Close();
         this.Controls.Add(cancelButton);
     }

@@ -93,7 +93,7 @@ public class UninstallForm : Form
             BackColor = Color.FromArgb(50, 40, 20),
             ForeColor = BRAND_TEXT
         };
-        cancelButton.FlatAppearance.BorderColor = Color.FromArgb(80, 200, 148, 62);
+        cancelButton.FlatAppearance.BorderColor = Color.FromArgb(80, BRAND_ACCENT);
         cancelButton.Click += (s, e) => Close();
         Controls.Add(cancelButton);
     }
