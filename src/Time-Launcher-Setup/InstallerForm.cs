@@ -21,10 +21,10 @@ public class InstallerForm : Form
     private const string APP_ID = "com.alsato.timelauncher";
     private const string PUBLISHER = "MELTALIO Realms LLC";
     private static readonly string BUILD_DATE =
-        FileVersionInfo.GetVersionInfo(Application.ExecutablePath ?? "").ProductVersion
+        FileVersionInfo.GetVersionInfo(Application.ExecutablePath).ProductVersion
         ?? DateTime.Now.ToString("yyyy-MM-dd HH:mm");
     private static readonly string VERSION =
-        FileVersionInfo.GetVersionInfo(Application.ExecutablePath ?? "").FileVersion ?? "1.0.0";
+        FileVersionInfo.GetVersionInfo(Application.ExecutablePath).FileVersion ?? "1.0.0";
     private const string PAYLOAD_PREFIX = "payload.zip";
 
     // Dark theme colors matching the launcher
@@ -563,8 +563,7 @@ public class InstallerForm : Form
                 BeginInvoke(new Action(() => UpdateStatus($"Downloaded part {idx} of {NUM_PARTS} ({totalMb} MB)", (int)(idx / (float)NUM_PARTS * 40))));
             }
 
-            var payloadOut = Path.Combine(tempDir, "payload.zip.001");
-            return payloadOut;
+            return Path.Combine(tempDir, "payload.zip.001");
         }
         catch (Exception ex)
         {
@@ -707,16 +706,15 @@ public class InstallerForm : Form
             UpdateStatus("Restoring user data...", 62);
             foreach (var (src, backupDst) in backedUpFolders)
             {
-                var dst = src; // same relative path
                 if (Directory.Exists(backupDst))
-                    CopyDirectory(backupDst, dst);
+                    CopyDirectory(backupDst, src); // same relative path
             }
-            try { Directory.Delete(backupDir!, true); } catch { }
+            try { Directory.Delete(backupDir, true); } catch { }
         }
 
         // Create additional shortcuts and assets
         var exePath = Path.Combine(installPath, APP_EXE);
-        var selfPath = Application.ExecutablePath!;
+        var selfPath = Application.ExecutablePath;
         var uninstallerDest = Path.Combine(installPath, "Uninstall TIME Launcher.exe");
         File.Copy(selfPath, uninstallerDest, true);
 
